@@ -1,0 +1,6 @@
+namespace PrinterAutoInstaller
+{
+    internal static partial class Program
+    {
+    }
+}
