@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using PrinterAutoInstaller.Api;
 using PrinterAutoInstaller.Models;
-using PrinterAutoInstaller.UI;
 using PrinterAutoInstaller.Utils;
 
 namespace PrinterAutoInstaller

@@ -749,7 +749,7 @@ namespace PrinterAutoInstaller.Forms
                 {
                     pnlFtpScanType.Tag = true;   // 선택 패널 사용 여부 기록
                     pnlFtpScanType.Visible = chkInstallScan.Checked;
-                    SetRadioPairSilent(rbScanNuriink, rbScanExisting,
+                    SetRadioPairSilent(rbScanMelvato, rbScanExisting,
                         rbFtpScanType_CheckedChanged, config.ScanProgram != "existing", config.ScanProgram == "existing");
                 }
                 else

@@ -1,4 +1,3 @@
-using PrinterAutoInstaller.Installers;
 using PrinterAutoInstaller.Models;
 using PrinterAutoInstaller.Utils;
 using System;
@@ -218,8 +217,6 @@ namespace PrinterAutoInstaller.Forms
                 _isSaving = false;
             }
         }
-
-        private bool _modelFilterBusy; // 재진입 방지
 
         private void cboModel_TextUpdate(object? sender, EventArgs e)
         {
@@ -618,7 +615,7 @@ namespace PrinterAutoInstaller.Forms
                 }
 
                 // 스캔 프로그램 체크박스 텍스트 업데이트
-                chkInstallScan.Text = GetScanLabel(scanType);
+                chkInstallScan.Text = GetScanLabel(scanType, null);
 
                 // 기존 설저장된 프린터인 경우 체크박스 설정 복원
                 string? ip = GetSelectedIP();

@@ -5,10 +5,8 @@ using System.Drawing;
 using System.IO.Compression;
 using System.Linq;
 using System.Management;
-using System.Printing;
 using System.Windows.Forms;
 using PrinterAutoInstaller.Api;
-using PrinterAutoInstaller.Core;
 using PrinterAutoInstaller.Installer;
 using PrinterAutoInstaller.Models;
 using PrinterAutoInstaller.Utils;
@@ -299,9 +297,6 @@ namespace PrinterAutoInstaller.Forms
         }
 
         // ---- 용도별 설정 칸 ----------------
-        // 화면에 두는 줄은 넷까지다.
-        private const int MaxPurposeRows = 4;
-
         private void CreatePurposeRows()
         {
             object[] trayItems = TrayOrder.Select(k => (object)TrayKeys.Label(k)).ToArray();

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Printing;
 using System.Windows.Forms;
 using PrinterAutoInstaller.Models;
 using PrinterAutoInstaller.Utils;
@@ -27,7 +26,6 @@ namespace PrinterAutoInstaller.Forms
         /// </summary>
         private static readonly string[] MediaOrder = { "plain","thick","label","envelope","glossy" };
         private static readonly string[] PaperOrder = { "keep","a4","a3","b4","b5","a5","letter","envelope","postcard" };
-        internal enum GuideStep { None, Scan, Install }
 
         // ====================================================================
         // 용도 행 UI — 모든 입력은 모델을 직접 바꾼다(폼→모델 이벤트)
