@@ -145,7 +145,7 @@ namespace PrinterAutoInstaller.Utils
         {
             string from = args != null && args.Length > 1 ? args[1] : "";
             Logger.Instance.Info("자동 업그레이드: " + from + " → " + CurrentVersion + " 으로 켜짐");
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string exe = Application.ExecutablePath;
             Task.Run(() =>
             {
                 // 옛 판이 아직 닫히는 중이면 지워지지 않으므로 1초 간격으로 몇 번 더 시도합니다.
@@ -246,7 +246,7 @@ namespace PrinterAutoInstaller.Utils
                         to = result == "ok" ? CurrentVersion.ToString() : "",
                         result,
                         detail,
-                        file = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName),
+                        file = Path.GetFileName(Application.ExecutablePath),
                         os = Environment.OSVersion.VersionString
                     });
                     Task.Run(() => http.PostAsync(root + "/api/client-update",
@@ -398,7 +398,7 @@ namespace PrinterAutoInstaller.Utils
                     if (verifyError != null) throw new InvalidDataException("받은 파일 확인 실패: " + verifyError);
 
                     // 교체 — 제자리 교체를 우선하고, 안 되면 임시 폴더에서 실행합니다.
-                    string exe = Process.GetCurrentProcess().MainModule.FileName;
+                    string exe = Application.ExecutablePath;
                     string how;
                     LaunchPath = Apply(exe, tmp, out how);
                     Logger.Instance.Info("자동 업그레이드: " + _info.Version + " 준비 완료 — " + how);
