@@ -10,6 +10,9 @@ namespace PrinterAutoInstaller.Utils
     /// </summary>
     public static class NetworkHelper
     {
+        /// <summary>설정: 스캔할 /24 대역을 쉼표로 (예: "127.42.0"). 있으면 인터페이스 대신 이것만 스캔한다.</summary>
+        public const string ScanPrefixesEnv = "PAI_SCAN_PREFIXES";
+
         /// <summary>
         /// 스캔할 후보 네트워크 대역들을 반환한다 (예: ["192.168.0", "192.168.1", ...]).
         /// - 활성(Up) + 실제 IPv4이며 Loopback/Tunnel이 아닌 인터페이스만 대상
@@ -19,6 +22,11 @@ namespace PrinterAutoInstaller.Utils
         /// </summary>
         public static System.Collections.Generic.List<string> GetCandidateNetworkPrefixes()
         {
+            var configured = (Environment.GetEnvironmentVariable(ScanPrefixesEnv) ?? "").Split(',')
+                .Select(p => p.Trim()).Where(p => p.Length > 0).Distinct().ToList();
+            if (configured.Count > 0)
+                return configured;
+
             var primaryPrefixes = new System.Collections.Generic.List<string>();
             var otherPrefixes = new System.Collections.Generic.List<string>();
 
