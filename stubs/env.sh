@@ -4,3 +4,4 @@ export PAI_SCAN_PREFIXES=${PAI_SCAN_PREFIXES:-127.42.0}
 export PAI_NO_UPDATE=${PAI_NO_UPDATE:-1}
 export MONO_IOMAP=all
 export PAI_STATE=${PAI_STATE:-/tmp/pai-state}
+export PATH=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)/printsys/bin:$PATH
