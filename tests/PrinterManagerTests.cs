@@ -25,7 +25,7 @@ namespace PrinterAutoInstaller.Tests
         // 드라이버 패키지(INF)를 pnputil 로 저장소에 넣고 Add-PrinterDriver 로 등록한다
         string Driver(string tag, params string[] models)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pai-pm-" + tag + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string dir = Path.Combine(Environment.GetEnvironmentVariable("PAI_STATE"), "pm-drivers", tag + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(dir);
             string inf = Path.Combine(dir, tag + ".inf");
             File.WriteAllText(inf, "[Version]\r\nSignature=\"$Windows NT$\"\r\nClass=Printer\r\nDriverVer=03/04/2024,3.1.0.7\r\n"
