@@ -8,7 +8,7 @@ export PAI_STATE=$(mktemp -d /tmp/pai-test.XXXX)
 . stubs/env.sh
 bash stubs/up.sh || { bash stubs/down.sh; exit 1; }
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/PrinterAutoInstaller.Tests.dll -noshadow "$@" | tee "$PAI_STATE/xunit.log"
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/PrinterAutoInstaller.Tests.dll -noshadow -parallel none "$@" | tee "$PAI_STATE/xunit.log"
 rc=${PIPESTATUS[0]}
 bash stubs/down.sh
 line=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$PAI_STATE/xunit.log" | tail -1)
