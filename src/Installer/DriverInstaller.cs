@@ -241,7 +241,7 @@ namespace PrinterAutoInstaller.Installer
             _cfg = cfg;
             _timer = new StepTimer();
             _timer.Start(cfg.Manufacturer + " " + cfg.Model + " (" + cfg.DisplayAddress + ")");
-            string attempted = "";
+            string attempted = "", work = null;
             bool ok = false;
             try
             {
@@ -279,7 +279,7 @@ namespace PrinterAutoInstaller.Installer
                 attempted = "drivers=" + string.Join(",", needed.Select(x => x.DriverName));
 
                 Step(2, "드라이버 내려받는 중...");
-                string work = Path.Combine(Path.GetTempPath(), "PrinterAutoInstaller", "drv_" + DateTime.Now.Ticks);
+                work = Path.Combine(Path.GetTempPath(), "PrinterAutoInstaller", "drv_" + DateTime.Now.Ticks);
                 Directory.CreateDirectory(work);
                 var zips = new Dictionary<string, string>();     // 받을 곳 → 받은 파일
                 foreach (var drv in todo)
@@ -375,6 +375,8 @@ namespace PrinterAutoInstaller.Installer
             {
                 foreach (var line in _timer.Finish(ok ? "성공" : "실패")) Logger.Instance.Info(line);
                 InstallMarker.End();
+                // 받은 드라이버 묶음은 드라이버 저장소에 들어갔으니 지운다
+                try { if (work != null) Directory.Delete(work, true); } catch { }
             }
             return ok;
         }
@@ -585,13 +587,15 @@ namespace PrinterAutoInstaller.Installer
                 Report("스캔 프로그램 설치 안 함", 100);
                 return;
             }
+            string work = null;
+            bool keep = false;     // 시간을 넘긴 설치 파일은 아직 돌 수 있어 남겨 둔다
             try
             {
                 Report("스캔 프로그램(" + type + ") 받는 중...", 10);
                 var sw = await _api.GetScanSoftware(type).ConfigureAwait(false);
                 if (sw == null || !sw.Success || string.IsNullOrEmpty(sw.DownloadUrl))
                     throw new InvalidOperationException("서버에 " + type + " 스캔 프로그램 정보가 없음");
-                string work = Path.Combine(Path.GetTempPath(), "PrinterAutoInstaller", "scan_" + DateTime.Now.Ticks);
+                work = Path.Combine(Path.GetTempPath(), "PrinterAutoInstaller", "scan_" + DateTime.Now.Ticks);
                 Directory.CreateDirectory(work);
                 string file = Path.Combine(work, string.IsNullOrEmpty(sw.FileName) ? type + ".zip" : Path.GetFileName(sw.FileName));
                 await _api.DownloadFile(sw.DownloadUrl, file).ConfigureAwait(false);
@@ -604,6 +608,7 @@ namespace PrinterAutoInstaller.Installer
                     var before = EpsonScan2Setup.SnapshotModelIds();
                     var res = await EpsonScan2Setup.InstallSilentAsync(file, work, TimeSpan.FromMinutes(10), null).ConfigureAwait(false);
                     Logger.Instance.Info("EPSON Scan 2 설치: " + res.Detail);
+                    keep = res.Started && !res.Finished;
                     if (!res.Started || !res.Finished) throw new InvalidOperationException(res.Detail);
                     var r = EpsonScan2Setup.Apply(cfg.IP, cfg.Model, cfg.PrinterName, cfg.MacAddress, before);
                     string shortcut;
@@ -636,6 +641,10 @@ namespace PrinterAutoInstaller.Installer
             {
                 ScanFailed.Add(cfg.PrinterName);
                 Report("스캔 프로그램을 설치하지 못함 (인쇄는 설치됨): " + ex.Message, 100, true);
+            }
+            finally
+            {
+                try { if (work != null && !keep) Directory.Delete(work, true); } catch { }
             }
         }
 
