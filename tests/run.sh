@@ -6,6 +6,8 @@ cd "$root"
 dotnet build tests/PrinterAutoInstaller.Tests.csproj -nologo -v q || exit 1
 export PAI_STATE=$(mktemp -d /tmp/pai-test.XXXX)
 . stubs/env.sh
+# 자가 갱신 시험에 쓸 한 판 새 프로그램
+dotnet build src/PrinterAutoInstaller.csproj -nologo -v q -c Release -p:Version=1.0.0.1 -p:AssemblyVersion=1.0.0.1 -p:FileVersion=1.0.0.1 -o "$PAI_STATE/newer" >/dev/null || exit 1
 bash stubs/up.sh || { bash stubs/down.sh; exit 1; }
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 xvfb-run -a mono "$runner" tests/bin/Debug/net48/PrinterAutoInstaller.Tests.dll -noshadow -parallel none "$@" | tee "$PAI_STATE/xunit.log"
