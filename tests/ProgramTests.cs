@@ -22,8 +22,14 @@ namespace PrinterAutoInstaller.Tests
         public void Dispose()
         {
             // 이 실행들이 띄운 창을 모두 닫는다
-            foreach (var p in Process.GetProcesses())
-                try { if (File.ReadAllText("/proc/" + p.Id + "/environ").Contains(_home)) { p.Kill(); p.WaitForExit(5000); } } catch { }
+            foreach (var d in Directory.GetDirectories("/proc"))
+                try
+                {
+                    if (!int.TryParse(Path.GetFileName(d), out int pid) || !File.ReadAllText(d + "/environ").Contains(_home)) continue;
+                    var p = Process.GetProcessById(pid);
+                    p.Kill(); p.WaitForExit(5000);
+                }
+                catch { }
             try { Directory.Delete(_home, true); } catch { }
         }
 
