@@ -5,3 +5,4 @@ export PAI_NO_UPDATE=${PAI_NO_UPDATE:-1}
 export MONO_IOMAP=all
 export PAI_STATE=${PAI_STATE:-/tmp/pai-state}
 export PATH=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)/printsys/bin:$PATH
+export LD_LIBRARY_PATH=$PAI_STATE/winspool${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
