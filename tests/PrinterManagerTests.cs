@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using PrinterAutoInstaller.Forms;
@@ -135,26 +132,17 @@ namespace PrinterAutoInstaller.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task TestPage_ReachesThePrinterThroughTheChildProcess()
+        public void TestPage_ReachesThePrinterThroughTheChildProcess()
         {
+            // 대역 프린터(127.42.0.11)의 SNMP 인쇄 매수가 늘면 페이지가 닿은 것이다
             Driver("page", "PAI Page Laser");
-            Queue("시험 큐 21", "PAI Page Laser", "127.42.0.21");
-            var listener = new TcpListener(IPAddress.Parse("127.42.0.21"), 9100);
-            listener.Start();
-            try
-            {
-                Assert.True(pm.TryPrintTestPage("시험 큐 21", out string msg, out int code), msg);
-                Assert.Equal(0, code);
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.Same(accept, await System.Threading.Tasks.Task.WhenAny(accept, System.Threading.Tasks.Task.Delay(30000)));
-                using (var c = await accept)
-                {
-                    c.ReceiveTimeout = 10000;
-                    string job = new StreamReader(c.GetStream(), Encoding.ASCII).ReadToEnd();
-                    Assert.Contains("%%Page:", job);
-                }
-            }
-            finally { listener.Stop(); }
+            Queue("시험 큐 11", "PAI Page Laser", "127.42.0.11");
+            var snmp = new PrinterAutoInstaller.Network.SnmpClient("public", 2000);
+            long before = snmp.ReadPageCount("127.42.0.11").Value;
+            Assert.True(pm.TryPrintTestPage("시험 큐 11", out string msg, out int code), msg);
+            Assert.Equal(0, code);
+            for (int i = 0; i < 150 && snmp.ReadPageCount("127.42.0.11") == before; i++) Thread.Sleep(200);
+            Assert.True(snmp.ReadPageCount("127.42.0.11") > before);
         }
 
         [Fact]

@@ -45,6 +45,8 @@ namespace PrinterAutoInstaller.Tests
                 _marshal = new Control();
                 _marshal.CreateControl();
                 _ctx = new UiContext(_marshal);
+                // 폼을 만들 때 Mono 가 까는 WindowsFormsSynchronizationContext(정적, 첫 UI 스레드에 묶임)도 이 스레드로 보낸다.
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, _marshal);
                 var t = new System.Windows.Forms.Timer { Interval = 100 };
                 t.Tick += (s, e) => { SynchronizationContext.SetSynchronizationContext(_ctx); Sweep(); };
                 t.Start();
