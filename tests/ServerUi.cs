@@ -18,9 +18,12 @@ namespace PrinterAutoInstaller.Tests
     /// </summary>
     internal sealed class ServerUi : IDisposable
     {
-        private readonly Thread _thread;
-        private Control _marshal;
-        private UiContext _ctx;
+        // Mono 의 WinForms 는 처음 쓴 UI 스레드에 묶인 것(WindowsFormsSynchronizationContext 의 invoke 컨트롤)이 있어서,
+        // 그 스레드가 끝나면 뒤 시험의 await 뒤가 죽은 스레드로 가 멈춘다 — UI 스레드는 프로세스에 하나, 시험마다 창만 닫는다.
+        private static Thread _thread;
+        private static Control _marshal;
+        private static UiContext _ctx;
+        private static ServerUi _current;
 
         // Mono 의 WindowsFormsSynchronizationContext 는 처음 만든 스레드 하나에 묶여 있어서(정적),
         // 시험마다 새 UI 스레드를 쓰면 await 뒤가 죽은 스레드로 간다 — 이 스레드에 묶인 문맥을 쓴다.
@@ -39,6 +42,8 @@ namespace PrinterAutoInstaller.Tests
 
         public ServerUi()
         {
+            _current = this;
+            if (_thread != null) return;
             var ready = new ManualResetEventSlim();
             _thread = new Thread(() =>
             {
@@ -46,7 +51,7 @@ namespace PrinterAutoInstaller.Tests
                 _marshal.CreateControl();
                 _ctx = new UiContext(_marshal);
                 var t = new System.Windows.Forms.Timer { Interval = 100 };
-                t.Tick += (s, e) => { SynchronizationContext.SetSynchronizationContext(_ctx); Sweep(); };
+                t.Tick += (s, e) => { SynchronizationContext.SetSynchronizationContext(_ctx); _current?.Sweep(); };
                 t.Start();
                 ready.Set();
                 Application.Run();
@@ -101,8 +106,9 @@ namespace PrinterAutoInstaller.Tests
 
         public void Dispose()
         {
-            try { Do(() => Application.ExitThread()); } catch { }
-            _thread.Join(5000);
+            // 이 시험이 띄운 창을 모두 치운다(닫기 확인 없이).
+            try { Do(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired).ToArray()) f.Dispose(); }); } catch { }
+            _current = null;
         }
     }
 }

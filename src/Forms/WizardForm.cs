@@ -1853,7 +1853,7 @@ namespace PrinterAutoInstaller.Forms
                 Directory.CreateDirectory(picDir);
                 using (var bmp = new Bitmap(f.Width, f.Height))
                 {
-                    f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                    DrawWindow(f, bmp, false);
                     Point at;
                     using (var frame = HandGuide.ComposeFrame(targetRect, hand, client, bubble, 0.44, avoid, out at))
                     using (var g = Graphics.FromImage(bmp))
@@ -1885,12 +1885,42 @@ namespace PrinterAutoInstaller.Forms
             Console.WriteLine("handpreview saved: " + outDir);
         }
 
+        // Mono 의 DrawToBitmap 은 자식 컨트롤을 그리지 않고 창 위치로 잘라 빈 그림이 된다 —
+        // 거기서는 컨트롤마다 제 자리에 배경과 내용을 그려 붙인다.
+        static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
+        static void DrawWindow(Form f, Bitmap bmp, bool clientOnly)
+        {
+            if (!OnMono) { f.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size)); return; }
+            Point client = f.PointToScreen(Point.Empty);
+            Point at = clientOnly ? Point.Empty : new Point(client.X - f.Left, client.Y - f.Top);
+            using (var g = Graphics.FromImage(bmp))
+                PaintTree(f, g, at, new Rectangle(at, f.ClientSize));
+        }
+
+        static void PaintTree(Control c, Graphics g, Point at, Rectangle clip)
+        {
+            var state = g.Save();
+            g.SetClip(clip);
+            g.TranslateTransform(at.X, at.Y);
+            var e = new PaintEventArgs(g, new Rectangle(Point.Empty, c.ClientSize));
+            foreach (var m in new[] { "OnPaintBackground", "OnPaint" })
+                typeof(Control).GetMethod(m, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(c, new object[] { e });
+            g.Restore(state);
+            // 뒤에 있는 것부터 (Controls[0] 이 맨 앞)
+            foreach (Control ch in c.Controls.Cast<Control>().Where(x => x.Visible).Reverse())
+            {
+                var r = new Rectangle(at.X + ch.Left, at.Y + ch.Top, ch.Width, ch.Height);
+                PaintTree(ch, g, r.Location, Rectangle.Intersect(clip, r));
+            }
+        }
+
         static void Shot(Form f, string path)
         {
             Application.DoEvents();
             using (var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
             {
-                f.DrawToBitmap(bmp, new Rectangle(Point.Empty, f.ClientSize));
+                DrawWindow(f, bmp, true);
                 bmp.Save(path, ImageFormat.Png);
             }
             Console.WriteLine("saved: " + path);
@@ -1901,7 +1931,7 @@ namespace PrinterAutoInstaller.Forms
             Application.DoEvents();
             using (var bmp = new Bitmap(f.Width, f.Height))
             {
-                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                DrawWindow(f, bmp, false);
                 bmp.Save(path, ImageFormat.Png);
             }
             Console.WriteLine("saved: " + path);
