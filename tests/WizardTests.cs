@@ -121,7 +121,7 @@ namespace PrinterAutoInstaller.Tests
                 finally { ServerStandIn("up.sh"); }
                 Assert.True(ui.SawText("일부 프린터 건너뜀"));
                 Assert.Equal("프린터를 설치하지 못했습니다", Text(ui, w, "_lblDoneTitle"));
-                Assert.StartsWith("✗  D330", Text(ui, w, "_lblDoneBody"));
+                Assert.Matches("^✗  .+  —  설치하지 못함\n", Text(ui, w, "_lblDoneBody"));
 
                 // [다시 시도] 는 같은 설정으로 다시 설치한다 → 완료 → [시험 인쇄 해 보기]: 프린터의 인쇄 매수가 늘어난 것으로 확인
                 Assert.Equal("다시 시도", ui.Call(() => F<Button>(w, "_btnDoneMain").Text));
