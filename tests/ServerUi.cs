@@ -44,6 +44,8 @@ namespace PrinterAutoInstaller.Tests
             {
                 _marshal = new Control();
                 _marshal.CreateControl();
+                // Control 생성자가 깔아 두는 WindowsFormsSynchronizationContext 도 (정적 필드로) 이 스레드에 보낸다
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, _marshal);
                 _ctx = new UiContext(_marshal);
                 var t = new System.Windows.Forms.Timer { Interval = 100 };
                 t.Tick += (s, e) => { SynchronizationContext.SetSynchronizationContext(_ctx); Sweep(); };
