@@ -49,6 +49,8 @@ namespace PrinterAutoInstaller.Tests
             {
                 _marshal = new Control();
                 _marshal.CreateControl();
+                // Control 생성자가 깔아 두는 WindowsFormsSynchronizationContext 도 (정적 필드로) 이 스레드에 보낸다
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, _marshal);
                 _ctx = new UiContext(_marshal);
                 // 폼을 만들 때 Mono 가 까는 WindowsFormsSynchronizationContext(정적, 첫 UI 스레드에 묶임)도 이 스레드로 보낸다.
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, _marshal);
