@@ -25,8 +25,7 @@ namespace PrinterAutoInstaller.Tests
         private static UiContext _ctx;
         private static ServerUi _current;
 
-        // Mono 의 WindowsFormsSynchronizationContext 는 처음 만든 스레드 하나에 묶여 있어서(정적),
-        // 시험마다 새 UI 스레드를 쓰면 await 뒤가 죽은 스레드로 간다 — 이 스레드에 묶인 문맥을 쓴다.
+        // 이 UI 스레드에 묶인 동기화 문맥
         private sealed class UiContext : SynchronizationContext
         {
             private readonly Control _c;
@@ -49,8 +48,6 @@ namespace PrinterAutoInstaller.Tests
             {
                 _marshal = new Control();
                 _marshal.CreateControl();
-                // Control 생성자가 깔아 두는 WindowsFormsSynchronizationContext 도 (정적 필드로) 이 스레드에 보낸다
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, _marshal);
                 _ctx = new UiContext(_marshal);
                 // 폼을 만들 때 Mono 가 까는 WindowsFormsSynchronizationContext(정적, 첫 UI 스레드에 묶임)도 이 스레드로 보낸다.
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, _marshal);
