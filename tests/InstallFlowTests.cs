@@ -87,6 +87,7 @@ namespace PrinterAutoInstaller.Tests
                 // 설치 → 진행창이 단계를 지나고, 시험 인쇄(예)가 프린터의 인쇄 매수로 확인된다.
                 ui.Do(() => F<Button>(main, "btnInstall").PerformClick());
                 var prog = WaitDone(ui);
+                ui.WaitFor(() => ui.SawText("프린터 폴더를 열겠습니까"), 120000);
                 Assert.Equal(0, prog.FailedCount);
                 Assert.True(ui.SawText("설치 완료 - 테스트 페이지"));
                 Assert.Contains("모두 완료", ui.Call(() => F<Label>(prog, "lblOverallInfo").Text));
