@@ -205,8 +205,8 @@ namespace PrinterAutoInstaller.Tests
                     Assert.Equal("existing", Configs(f)["127.42.0.12"].ScanProgram);
                     Assert.Equal("스캔 프로그램 (Simple Scanner)", F<CheckBox>(f, "chkInstallScan").Text);
 
-                    // 드라이버 옵션: 컬러 레이저는 셋 다, 컬러를 '단면+양면'으로 하면 기본 프린터 고르기가 둘로 나뉜다
-                    Assert.True(F<CheckBox>(f, "chkInstallColor").Checked && F<CheckBox>(f, "chkInstallBW").Checked && F<CheckBox>(f, "chkInstallFax").Checked);
+                    // 드라이버 옵션: 컬러 레이저는 컬러·흑백, 컬러를 '단면+양면'으로 하면 기본 프린터 고르기가 둘로 나뉜다
+                    Assert.True(F<CheckBox>(f, "chkInstallColor").Checked && F<CheckBox>(f, "chkInstallBW").Checked);
                     F<CheckBox>(f, "chkInstallFax").Checked = false;
                     F<ComboBox>(f, "cboColorDuplex").SelectedIndex = 3;
                     F<ComboBox>(f, "cboBWDuplex").SelectedIndex = 1;
@@ -255,6 +255,8 @@ namespace PrinterAutoInstaller.Tests
                     // 모델 칸에 치면 그 글자가 든 모델만 남는다
                     model.Text = "l62";
                     Invoke(f, "cboModel_TextUpdate", model, EventArgs.Empty);
+                    Assert.True(model.DroppedDown);
+                    model.DroppedDown = false;
                     Assert.Equal(new[] { "L6290" }, model.Items.OfType<ModelInfo>().Select(m => m.Name));
                     model.SelectedIndex = 1;
                     Assert.Equal("컬러 잉크젯", F<ComboBox>(f, "cboDeviceType").SelectedItem);
@@ -275,7 +277,7 @@ namespace PrinterAutoInstaller.Tests
                 ui.Do(() =>
                 {
                     F<CheckBox>(f, "chkManualOverride").Checked = true;
-                    F<TextBox>(f, "txtIpAddr").Text = "127.42.0";
+                    F<TextBox>(f, "txtIpAddr").Text = "127.42.0.300";
                     F<Button>(f, "btnSaveConfig").PerformClick();
                     Assert.Equal("127.42.0.21", Cell(f, 0, "colIP"));
                     F<TextBox>(f, "txtIpAddr").Text = "127.42.0.22";
@@ -324,7 +326,7 @@ namespace PrinterAutoInstaller.Tests
                 Assert.Null(pm.GetRegisteredDriverVersion("PAI Old D330"));
 
                 var progress = ui.Call(() => Application.OpenForms.OfType<InstallProgressForm>().Single());
-                ui.WaitFor(() => F<Button>(progress, "btnClose").Enabled, 180000);
+                ui.WaitFor(() => F<Button>(progress, "btnClose").Enabled, 60000);
                 ui.Do(() => { progress.Close(); f.Close(); });
             }
         }

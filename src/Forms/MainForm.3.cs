@@ -22,7 +22,7 @@ namespace PrinterAutoInstaller.Forms
             string inputIp = txtIpAddr.Text.Trim();
 
             // 수동 입력 모드(텍스트박스 편집 가능) + 새 IP: 목록에 새로 추가
-            if (chkManualOverride.Checked && !string.IsNullOrEmpty(inputIp)
+            if (chkManualOverride.Checked && GetSelectedIP() == null && !string.IsNullOrEmpty(inputIp)
                 && System.Net.IPAddress.TryParse(inputIp, out _)
                 && !_printerConfigs.ContainsKey(inputIp))
             {
