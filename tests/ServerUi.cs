@@ -103,7 +103,13 @@ namespace PrinterAutoInstaller.Tests
 
         public void Dispose()
         {
-            try { Do(() => Application.ExitThread()); } catch { }
+            // Mono 의 ExitThread 는 끝내라는 알림(WM_QUIT)을 첫 UI 스레드의 창으로 보내서 이 스레드의 루프는 남아 돈다
+            // (남은 루프들이 X 이벤트를 서로 가로채 화면이 멈춘다) — 이 스레드의 창으로 직접 보낸다.
+            var asm = typeof(Control).Assembly;
+            var msg = asm.GetType("System.Windows.Forms.Msg");
+            var post = asm.GetType("System.Windows.Forms.XplatUI")?.GetMethod("PostMessage", BindingFlags.NonPublic | BindingFlags.Static,
+                null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+            try { Do(() => { Application.ExitThread(); post?.Invoke(null, new object[] { _marshal.Handle, Enum.ToObject(msg, 0x12), IntPtr.Zero, IntPtr.Zero }); }); } catch { }
             _thread.Join(5000);
         }
     }
