@@ -320,7 +320,7 @@ namespace PrinterAutoInstaller.Tests
                     F<Button>(f, "btnInstall").PerformClick();
                 });
                 ui.WaitFor(() => Application.OpenForms.OfType<InstallProgressForm>().Any(), 60000);
-                Assert.Contains("예전 D330 컬러   (같은 주소의 예전 설치)", asked);
+                Assert.Contains("(같은 주소의 예전 설치)", asked);   // 앞 시험이 남긴 큐가 있으면 다섯 줄 뒤로 밀린다
                 // 예전 큐도, 이제 아무도 안 쓰는 그 드라이버도 지워졌다
                 Assert.False(pm.PrinterExists("예전 D330 컬러"));
                 Assert.Null(pm.GetRegisteredDriverVersion("PAI Old D330"));
