@@ -171,5 +171,38 @@ namespace PrinterAutoInstaller.Tests
             var still = api.SearchConfig(company, null).Result.Results;
             Assert.Equal("127.42.0.11", still.Single().Printers.Single().IP);
         }
+
+        [Fact]
+        public void LabelSheetPrintPreviewDrawsEveryLabel()
+        {
+            var labels = new List<LabelInfo>
+            {
+                new LabelInfo { Code = "A1", Token = "abc123", IP = "127.42.0.11", Manufacturer = "EPSON", Model = "WF-C5890" },
+                new LabelInfo { Code = "A2", Token = "def456", IP = "127.42.0.12", Manufacturer = "Sindoh", Model = "D330" },
+            };
+            using (var ui = new ServerUi())
+            {
+                int drawn = -1;
+                ui.OnModal = f =>
+                {
+                    if (!(f is PrintPreviewDialog pv)) return false;
+                    // 미리보기가 쪽을 다 그리면(라벨 줄 커서가 끝까지 가면) 닫는다
+                    var t = new Timer { Interval = 200 };
+                    int ticks = 0;
+                    t.Tick += (s, e) =>
+                    {
+                        var lf = Application.OpenForms.OfType<LabelResultForm>().First();
+                        drawn = F<int>(lf, "_printRowIndex");
+                        if (drawn == labels.Count || ++ticks > 100) { t.Stop(); pv.Close(); }
+                    };
+                    t.Start();
+                    return true;
+                };
+                var form = ui.Call(() => { var lf = new LabelResultForm("라벨상사", labels, "http://127.0.0.1:5080"); lf.Show(); return lf; });
+                ui.Do(() => F<Button>(form, "btnPrint").PerformClick());
+                Assert.Equal(labels.Count, drawn);
+                ui.Do(() => form.Close());
+            }
+        }
     }
 }
