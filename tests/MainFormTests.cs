@@ -154,6 +154,9 @@ namespace PrinterAutoInstaller.Tests
                     Assert.Equal(0, Grid(f).Rows.Count);
                     scan.PerformClick();
                 });
+                // 스캔 중에도 창은 곧바로 답한다(UI 스레드가 막히면 다시 누름도 스캔이 끝난 뒤에야 닿는다)
+                for (var sw = Stopwatch.StartNew(); ui.Call(() => F<object>(f, "_scanCts") != null); sw.Restart())
+                    Assert.True(sw.ElapsedMilliseconds < 1000, $"스캔 중 창이 {sw.ElapsedMilliseconds}ms 동안 답하지 않음");
                 ui.WaitFor(() => F<Label>(f, "lblScanProgress").Text.StartsWith("스캔 완료"), 60000);
                 ui.WaitFor(() => !F<Label>(f, "lblScanProgress").Visible);   // 3초 뒤 진행 표시를 거둔다
                 ui.Do(() =>

@@ -152,7 +152,7 @@ namespace PrinterAutoInstaller.Network
                 using (var ping = new Ping())
                 {
                     // A 1000 ms timeout; hosts that block ICMP are dropped before any port probe.
-                    var reply = await ping.SendPingAsync(ip, 1000);
+                    var reply = await ping.SendPingAsync(System.Net.IPAddress.Parse(ip), 1000);
                     return reply.Status == IPStatus.Success;
                 }
             }
