@@ -178,14 +178,17 @@ namespace PrinterAutoInstaller.Tests
             using (var ui = new ServerUi()) using (new CloseAll(ui))
             {
                 var f = Open(ui);
+                // 처음 추가한 프린터: 모델 목록을 서버에서 받아 오는 사이 "찾는 중" 줄이 빠져 행 번호가 바뀌어도 그 모델을 맞춘다
+                AddByIp(ui, f, "12");
+                ui.WaitFor(() => F<Panel>(f, "pnlFtpScanType").Visible);
+                Assert.Equal("D330", ui.Call(() => ((ModelInfo)F<ComboBox>(f, "cboModel").SelectedItem).Name));
                 AddByIp(ui, f, "11");
                 AddByIp(ui, f, "11");
                 Assert.True(ui.SawText("이미 추가된 프린터입니다: 127.42.0.11"));
-                AddByIp(ui, f, "12");
                 Assert.Equal(2, ui.Call(() => Grid(f).Rows.Count));
 
                 // EPSON: 모델·종류를 스스로 맞추고, 서버가 둘 다 주므로 EPSON Scan 2 / NAPS2 를 고르게 한다
-                Select(ui, f, 0);
+                Select(ui, f, 1);
                 ui.WaitFor(() => F<Panel>(f, "pnlEpsonScanType").Visible);
                 ui.Do(() =>
                 {
@@ -199,7 +202,7 @@ namespace PrinterAutoInstaller.Tests
                 });
 
                 // 신도: FTP 스캔 — 연동 프로그램 / 쓰던 앱
-                Select(ui, f, 1);
+                Select(ui, f, 0);
                 ui.WaitFor(() => F<Panel>(f, "pnlFtpScanType").Visible);
                 ui.Do(() =>
                 {
@@ -218,7 +221,7 @@ namespace PrinterAutoInstaller.Tests
                     def.SelectedItem = "컬러 드라이버 (양면)";
                     F<TextBox>(f, "txtPrinterName").Text = "회의실 D330";
                     F<Button>(f, "btnSaveConfig").PerformClick();
-                    Assert.Equal("완료", Cell(f, 1, "colConfigStatus"));
+                    Assert.Equal("완료", Cell(f, 0, "colConfigStatus"));
                     Assert.Equal("기본 프린터: 회의실 D330 (컬러·양면)", F<Label>(f, "lblDefaultInfo").Text);
                     var c = Configs(f)["127.42.0.12"];
                     Assert.Equal(("회의실 D330", false, "single+duplex", "duplex-long", "color-duplex"), (c.PrinterName, c.InstallFax, c.ColorDuplex, c.BWDuplex, c.DefaultPrinter));
@@ -226,7 +229,7 @@ namespace PrinterAutoInstaller.Tests
                     Assert.Equal("", F<TextBox>(f, "txtPrinterName").Text);
                 });
                 // 다시 고르면 저장한 값이 돌아온다
-                Select(ui, f, 1);
+                Select(ui, f, 0);
                 ui.Do(() =>
                 {
                     Assert.Equal("회의실 D330", F<TextBox>(f, "txtPrinterName").Text);

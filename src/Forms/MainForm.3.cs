@@ -279,9 +279,6 @@ namespace PrinterAutoInstaller.Forms
 
         private async Task LoadModelsAndMatch(string manufacturer, string? targetIp)
         {
-            // ★ 현재 선택 행 인덱스 저장: 비동기 대기 중 사용자가 다른 행을 선택하면 Race Condition 방지
-            int targetRowIndex = _selectedRowIndex;
-
             cboModel.Items.Clear();
             cboModel.Items.Add("-- 모델 선택 --");
             cboModel.SelectedIndex = 0;
@@ -305,8 +302,8 @@ namespace PrinterAutoInstaller.Forms
 
                 _allModelInfos = models;
 
-                // ★ 모델 매칭 대상 행이 변경되었으면 매칭을 건너뜀 (Race Condition 방어)
-                if (_selectedRowIndex != targetRowIndex)
+                // ★ 모델 매칭 대상 프린터(IP)가 바뀌었으면 매칭을 건너뜀 (Race Condition 방어 — 임시 줄이 빠져 행 번호만 바뀐 것은 그대로 매칭)
+                if (GetSelectedIP() != targetIp)
                 {
                     Logger.Instance.Info("모델 목록 로드 완료 후 선택 행 변경됨 - 모델 매칭 건너뜀");
                     return;
@@ -415,7 +412,7 @@ namespace PrinterAutoInstaller.Forms
                         // bestIdx > 0 keeps the placeholder from being selected. The row is
                         // checked again because an earlier await may have let the selection
                         // change.
-                        if (bestIdx > 0 && _selectedRowIndex == targetRowIndex)
+                        if (bestIdx > 0 && GetSelectedIP() == targetIp)
                         {
                             cboModel.SelectedIndex = bestIdx;
                             Logger.Instance.Info($"모델 매칭 완료: IP={targetIp} → {cboModel.SelectedItem}");
