@@ -407,6 +407,41 @@ namespace PrinterAutoInstaller.Tests
         }
 
         [Fact]
+        public void Dialogs_AreDisposedWhenClosed_SoLaterCollectionRaisesNothing()
+        {
+            var errors = new List<object>();
+            UnhandledExceptionEventHandler record = (s, e) => { lock (errors) errors.Add(e.ExceptionObject); };
+            AppDomain.CurrentDomain.UnhandledException += record;
+            try
+            {
+                var shown = new List<Form>();
+                using (var ui = new ServerUi()) using (new CloseAll(ui))
+                {
+                    var f = Open(ui);
+                    AddByIp(ui, f, "11");
+                    // 안내 창, 올리기·내려받기 방식(서버 저장 → 회사 설정 저장, 임시 공유 → 코드 지정, 회사 정보로 검색, 코드 입력) — 모두 그냥 닫는다
+                    string pick = null;
+                    ui.OnModal = g => { shown.Add(g); return g.Text.EndsWith("방식 선택") && Click(g, pick); };
+                    ui.Do(() =>
+                    {
+                        Invoke(f, "ShowGuidePopup");
+                        foreach (var p in new[] { "서버 저장", "임시 공유" }) { pick = p; F<Button>(f, "btnUploadConfig").PerformClick(); }
+                        foreach (var p in new[] { "회사 정보로 검색", "코드 입력" }) { pick = p; F<Button>(f, "btnDownloadConfig").PerformClick(); }
+                        Assert.Equal(new[] { "처음 사용하시나요?", "설정 공유 방식 선택", "회사 설정 저장", "설정 공유 방식 선택", "설정 코드 지정",
+                            "설정 다운로드 방식 선택", "회사 설정 검색", "설정 다운로드 방식 선택", "설정 코드 입력" }, shown.Select(d => d.Text));
+                        Assert.All(shown, d => Assert.True(d.IsDisposed, d.Text + " 창이 닫힌 뒤 치워지지 않음"));
+                        f.Close();
+                    });
+                }
+                // 치우지 않은 창은 나중에 종료자 스레드가 치우다 처리 못한 오류로 프로그램을 끝낸다
+                shown.Clear();
+                for (int i = 0; i < 2; i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
+                Assert.Empty(errors);
+            }
+            finally { AppDomain.CurrentDomain.UnhandledException -= record; }
+        }
+
+        [Fact]
         public void TrayCheckShortcut_ReportsBinsMediaAndSizesOfInstalledQueues()
         {
             // 이 PC 에 깔린 큐가 이것 하나뿐인 인쇄 시스템(대역 상태를 따로 둔다)

@@ -383,18 +383,21 @@ namespace PrinterAutoInstaller.Forms
 
             guideForm.Controls.AddRange(new Control[] { lblTitle, lblGuide, chkDontShow, btnStart });
             guideForm.AcceptButton = btnStart;
-            guideForm.ShowDialog(this);
-
-            // The flag file is written only if the box is ticked, however the dialog was closed.
-            // Write errors are ignored, so the guide simply shows again next time.
-            if (chkDontShow.Checked)
+            using (guideForm)
             {
-                try
+                guideForm.ShowDialog(this);
+
+                // The flag file is written only if the box is ticked, however the dialog was closed.
+                // Write errors are ignored, so the guide simply shows again next time.
+                if (chkDontShow.Checked)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(GUIDE_SHOWN_FILE));
-                    File.WriteAllText(GUIDE_SHOWN_FILE, "1");
+                    try
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(GUIDE_SHOWN_FILE));
+                        File.WriteAllText(GUIDE_SHOWN_FILE, "1");
+                    }
+                    catch { }
                 }
-                catch { }
             }
         }
 
@@ -571,10 +574,12 @@ namespace PrinterAutoInstaller.Forms
             // "두 번째 버튼": 회사 정보로 영구 저장
             if (choice == "second")
             {
-                var saveForm = new ConfigSaveForm(_apiClient, configs);
-                if (saveForm.ShowDialog(this) == DialogResult.OK)
+                using (var saveForm = new ConfigSaveForm(_apiClient, configs))
                 {
-                    SetStatus($"회사 설정 서버 저장 완료 ({configs.Count}대)");
+                    if (saveForm.ShowDialog(this) == DialogResult.OK)
+                    {
+                        SetStatus($"회사 설정 서버 저장 완료 ({configs.Count}대)");
+                    }
                 }
                 return;
             }
@@ -653,14 +658,16 @@ namespace PrinterAutoInstaller.Forms
 
             if (choice == "second")
             {
-                var searchForm = new ConfigSearchForm(_apiClient);
-                // The result is applied only on OK with a non-null printer list; an empty list
-                // still passes this check.
-                if (searchForm.ShowDialog(this) == DialogResult.OK && searchForm.SelectedPrinters != null)
+                using (var searchForm = new ConfigSearchForm(_apiClient))
                 {
-                    ApplyDownloadedPrinters(searchForm.SelectedPrinters);
-                    SetStatus($"설정 다운로드 완료: {searchForm.SelectedCompanyName} ({searchForm.SelectedPrinters.Count}대)");
-                    UpdateGuideHint();
+                    // The result is applied only on OK with a non-null printer list; an empty list
+                    // still passes this check.
+                    if (searchForm.ShowDialog(this) == DialogResult.OK && searchForm.SelectedPrinters != null)
+                    {
+                        ApplyDownloadedPrinters(searchForm.SelectedPrinters);
+                        SetStatus($"설정 다운로드 완료: {searchForm.SelectedCompanyName} ({searchForm.SelectedPrinters.Count}대)");
+                        UpdateGuideHint();
+                    }
                 }
                 return;
             }

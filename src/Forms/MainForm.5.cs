@@ -193,7 +193,7 @@ namespace PrinterAutoInstaller.Forms
             btn2.Click += (s, ev) => { result = "second"; form.Close(); };
 
             form.Controls.AddRange(new Control[] { btn1, lbl1, btn2, lbl2 });
-            form.ShowDialog(this);
+            using (form) form.ShowDialog(this);
             return result;
         }
         private string ShowInputDialog(string title, string prompt)
@@ -254,12 +254,15 @@ namespace PrinterAutoInstaller.Forms
 
             // Cancel, Esc or closing the window returns null. OK or Enter returns the text, which
             // may be empty.
-            if (form.ShowDialog(this) != DialogResult.OK)
+            using (form)
             {
-                return null;
-            }
+                if (form.ShowDialog(this) != DialogResult.OK)
+                {
+                    return null;
+                }
 
-            return txt.Text;
+                return txt.Text;
+            }
         }
 
         /// <summary>
